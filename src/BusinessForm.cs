@@ -132,6 +132,8 @@ namespace UK_GIS
             tbProxy.Text = sett.proxy;
             chbPositiveOnly.Checked = sett.OnlyPositive;
             logs.AppendToWorkLog("ОГРН:" + sett.OGRN);
+            if (!string.IsNullOrEmpty(sett.server))
+                serverName = serverName2 = serverName3 = sett.server;
 
             CheckLicense();
 
@@ -673,8 +675,7 @@ namespace UK_GIS
             Predvar_FindLstNumbers = new Dictionary<string, DolgInfoClass>();
             using (var excelPackage = new OfficeOpenXml.ExcelPackage(new System.IO.FileInfo(selected_file_path)))
             {
-                OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
-                var ws = excelPackage.Workbook.Worksheets[0];
+                var ws = excelPackage.Workbook.Worksheets.First();
 
                 int rowCount = ws.Dimension.End.Row;
                 for (int i = 2; i <= rowCount; i++)

@@ -121,7 +121,7 @@ namespace UK_GIS
                 chromeOptions.Proxy = proxy;
             }
             lastAction = "Старт _webDriver";
-            chromeOptions.BinaryLocation = Path.GetDirectoryName(Application.ExecutablePath) + @"\chrometesting\chrome.exe";
+            chromeOptions.BinaryLocation = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "chrometesting", "chrome.exe");
 
             try
             {

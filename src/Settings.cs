@@ -18,6 +18,7 @@ namespace UK_GIS
         public bool OnlyPositive;
         public string XLSFileName;
         public bool UseLastFile;
+        public string server; //адрес сервера лицензий (если задан)
                 
         public static Settings Load()
         {
@@ -71,6 +72,9 @@ namespace UK_GIS
                                 case "UseLastFile":
                                     sett.UseLastFile = bool.Parse(v2);
                                     break;
+                                case "server":
+                                    sett.server = v2;
+                                    break;
                                 case "OnlyPositive":
                                     sett.OnlyPositive = bool.Parse(v2);
                                     break;
@@ -100,6 +104,8 @@ namespace UK_GIS
             str += "proxy=" + proxy + "\r\n";
             str += "OnlyPositive=" + OnlyPositive.ToString() + "\r\n";
             str += "UseLastFile=" + UseLastFile.ToString() + "\r\n";
+            if (!string.IsNullOrEmpty(server))
+                str += "server=" + server + "\r\n";
             var fNam2 = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "sett.dat");
             if (File.Exists(fNam2))
                 fName = fNam2;
