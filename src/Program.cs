@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace UK_GIS
@@ -37,7 +38,24 @@ namespace UK_GIS
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new BusinessForm());
+            BusinessForm form = new BusinessForm();
+            bool exitOnLoad = false;
+            // Mono: Application.Exit() при загрузке формы (отказ лицензии) закрывает её без события FormClosed
+            // и не завершает цикл сообщений. Завершаем работу так же, как .NET Framework
+            form.FormClosing += (s, e) =>
+            {
+                if (e.CloseReason == CloseReason.ApplicationExitCall && Type.GetType("Mono.Runtime") != null)
+                {
+                    typeof(Form).GetMethod("OnFormClosed", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(form, new object[] { new FormClosedEventArgs(CloseReason.ApplicationExitCall) });
+                    exitOnLoad = true;
+                }
+            };
+            form.Load += (s, e) =>
+            {
+                if (exitOnLoad) Environment.Exit(0);
+            };
+            Application.Run(form);
         }
     }
 }
