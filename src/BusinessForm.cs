@@ -832,7 +832,7 @@ namespace UK_GIS
             if (LogClass.sb_log == null || LogClass.sb_log.Length == 0) return;
             var si = new ProcessStartInfo();
             si.FileName = logs.WriteTotalWorkLog();
-            Process.Start(si);
+            Program.StartFile(si);
             btnTotalOpen.Enabled = true;
         }
 
@@ -840,21 +840,21 @@ namespace UK_GIS
         {
             var si = new ProcessStartInfo();
             si.FileName = logs.WriteTotalFound();
-            Process.Start(si);
+            Program.StartFile(si);
         }
 
         private void btnNotFoundOpen_Click(object sender, EventArgs e)
         {
             var si = new ProcessStartInfo();
             si.FileName = logs.WriteTotalNotFound();
-            Process.Start(si);
+            Program.StartFile(si);
         }
 
         private void btnPartialOpen_Click(object sender, EventArgs e)
         {
             var si = new ProcessStartInfo();
             si.FileName = logs.WriteTotalManual();
-            Process.Start(si);
+            Program.StartFile(si);
         }
 
         private void btnError_Click(object sender, EventArgs e)
@@ -865,7 +865,7 @@ namespace UK_GIS
             File.AppendAllText(fn, checkError.Message);
             var si = new ProcessStartInfo();
             si.FileName = fn;
-            Process.Start(si);
+            Program.StartFile(si);
         }
 
         private void btnLog_Click(object sender, EventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -56,6 +57,18 @@ namespace UK_GIS
                 if (exitOnLoad) Environment.Exit(0);
             };
             Application.Run(form);
+        }
+
+        //Открывает файл программой по умолчанию. Mono 6.6-6.8 не передаёт документы в xdg-open
+        //(Process.Start даёт "Access denied"), поэтому под Mono xdg-open вызывается явно
+        public static void StartFile(ProcessStartInfo si)
+        {
+            if (Type.GetType("Mono.Runtime") != null && Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                si.Arguments = "\"" + si.FileName + "\"";
+                si.FileName = "xdg-open";
+            }
+            Process.Start(si);
         }
     }
 }
