@@ -10,8 +10,8 @@ if [ -n "$need" ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
-dotnet build UK_GIS.sln -c Release -nologo -v q
-dotnet build stubs/GisServer -c Release -nologo -v q
+dotnet build UK_GIS.sln -c Release -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/GisServer -c Release -nologo -v q -clp:ErrorsOnly
 # chrome and chromedriver beside the exe (and beside the test runner)
 for out in src/bin/Release/net48 tests/UK_GIS.Tests/bin/Release/net48; do
     [ -d "$out" ] || continue

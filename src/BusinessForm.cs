@@ -560,6 +560,25 @@ namespace UK_GIS
                 return;
             }
 
+            //дополнительные потоки отправки, у каждого свой SeleniumOperation (и свой браузер)
+            isSelection = true;
+            for (int nt = 1; nt <= Program.thread; nt++)
+            {
+                SeleniumOperation sel = new SeleniumOperation(this) { numThread = nt };
+                sel_lst.Add(sel);
+                selLst.Add(sel);
+                Thread th = new Thread(() =>
+                {
+                    while (isSelection)
+                    {
+                        SendPass(sel);
+                        Thread.Sleep(1000);
+                    }
+                });
+                th_lst.Add(th);
+                th.Start();
+            }
+
             for (int ml = 0; ml < 100000; ml++)
             {
                 if (sett.OnlyPositive)
@@ -577,6 +596,7 @@ namespace UK_GIS
                     //дожидаемся окончания загрузки всх файлов - line=-
                     for (int tt = 0; tt < 100; tt++)
                     {
+                        SendPass(op);
                         bool isRemain = false;
                         foreach (var items in SeleniumOperation.dict_links)
                         {
@@ -617,48 +637,64 @@ namespace UK_GIS
                 {
                     Thread.Sleep(10000);
                 }
-                int cntError = 0;
-                foreach (var items in SeleniumOperation.dict_links)
-                {
-                    if (items.Value != "-")
-                    {
-                        string key = items.Key;
-                        string val = items.Value;
-                        if (SeleniumOperation.dict_links.TryUpdate(key, "-", val))
-                        {
-                            if (sett.OnlyPositive)
-                            {
-                                if (!Predvar_FindLstNumbers.ContainsKey(items.Value))
-                                {
-                                    continue;
-                                }
-                            }
-                            string ret = op.SendOne(sett, key, val);
-                            if (ret.ToLower().Contains("ошибка"))
-                            {
-                                cntError++;
-                                SeleniumOperation.dict_links.TryUpdate(key, val, "-");
-                                if (cntError > 10)
-                                {
-                                    logs.AppendToWorkLog("Свыше 10 ошибок подряд в потоке №" + op.numThread.ToString() + ", рестарт потока");
-                                    cntError = 0;
-                                }
-                            }
-                            else
-                            {
-                                cntError = 0;
-                            }
-                        }
-                    }
-                }
+                SendPass(op);
             }
             logs.AppendToWorkLog("Цикл отбора запросов завершен, больше не осталось ни одного запроса (получено подтверждение от ГИС ЖКХ)");
+            //потоки отправки заканчивают запрос в работе, дожидаемся их
+            isSelection = false;
+            foreach (Thread th in th_lst)
+            {
+                th.Join();
+            }
 
             foreach (SeleniumOperation sel in selLst)
             {
                 sel.Close();
             }
             state = State.Finish;
+        }
+
+        //признак продолжения отбора запросов: потоки отправки берут запросы, пока он установлен
+        volatile bool isSelection = false;
+
+        //Проход по загруженным запросам: берет ожидающие и отправляет ответы (у каждого потока свой SeleniumOperation)
+        void SendPass(SeleniumOperation op)
+        {
+            int cntError = 0;
+            foreach (var items in SeleniumOperation.dict_links)
+            {
+                if (!isSelection) break; //отбор завершен - новые запросы не берем
+                if (items.Value != "-")
+                {
+                    string key = items.Key;
+                    string val = items.Value;
+                    if (SeleniumOperation.dict_links.TryUpdate(key, "-", val))
+                    {
+                        if (sett.OnlyPositive)
+                        {
+                            if (!Predvar_FindLstNumbers.ContainsKey(items.Value))
+                            {
+                                continue;
+                            }
+                        }
+                        string ret = op.SendOne(sett, key, val);
+                        if (ret.ToLower().Contains("ошибка"))
+                        {
+                            cntError++;
+                            SeleniumOperation.dict_links.TryUpdate(key, val, "-");
+                            if (cntError > 10)
+                            {
+                                logs.AppendToWorkLog("Свыше 10 ошибок подряд в потоке №" + op.numThread.ToString() + ", рестарт потока");
+                                cntError = 0;
+                            }
+                        }
+                        else
+                        {
+                            cntError = 0;
+                        }
+                    }
+                }
+            }
         }
 
         void FindPositivePredvar()

@@ -25,7 +25,7 @@ namespace UK_GIS
         //Описание должника и периода одной строкой
         public string GetOpis()
         {
-            return (famil + " " + imja + " " + otch).Trim() + ", " + addr + ", кв. " + addrKV +
+            return (famil + " " + imja + " " + otch).Trim() + ", " + addr + ", кв. " + addrKV_tr +
                 " [" + addrGUID + "], период " + dt1.ToString("dd.MM.yyyy") + "-" + dt2.ToString("dd.MM.yyyy");
         }
 

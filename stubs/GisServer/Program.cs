@@ -37,10 +37,10 @@ app.MapGet("/service/handler.ashx", (HttpRequest req) =>
 // sign-in (dom.gosuslugi.ru)
 app.MapGet("/", (HttpContext c) => portal.Home(c));
 app.MapGet("/login", (HttpContext c) => portal.LoginPage(c, null));
-app.MapPost("/login", (HttpContext c) => portal.LoginPost(c));
-app.MapPost("/login/code", (HttpContext c) => portal.CodePost(c, "sms"));
-app.MapPost("/login/anomaly", (HttpContext c) => portal.CodePost(c, "anomaly"));
-app.MapPost("/login/org", (HttpContext c) => portal.OrgPost(c));
+app.MapPost("/login", (HttpContext c, CancellationToken ct) => portal.LoginPost(c));
+app.MapPost("/login/code", (HttpContext c, CancellationToken ct) => portal.CodePost(c, "sms"));
+app.MapPost("/login/anomaly", (HttpContext c, CancellationToken ct) => portal.CodePost(c, "anomaly"));
+app.MapPost("/login/org", (HttpContext c, CancellationToken ct) => portal.OrgPost(c));
 app.MapGet("/logout", (HttpContext c) => portal.Logout(c));
 
 // organisation cabinet (my.dom.gosuslugi.ru)
@@ -49,7 +49,7 @@ app.MapGet("/organization-cabinet/api/requests", (HttpContext c) => portal.Searc
 app.MapPost("/organization-cabinet/api/export", (HttpContext c) => portal.MakeExport(c));
 app.MapGet("/organization-cabinet/export/{guid}", (HttpContext c, string guid) => portal.GetExport(c, guid));
 app.MapGet("/organization-cabinet/debt/{id}", (HttpContext c, string id) => portal.RequestPage(c, id, null));
-app.MapPost("/organization-cabinet/debt/{id}/{act}", (HttpContext c, string id, string act) => portal.RequestAct(c, id, act));
+app.MapPost("/organization-cabinet/debt/{id}/{act}", (HttpContext c, string id, string act, CancellationToken ct) => portal.RequestAct(c, id, act));
 
 Console.WriteLine("GisServer: licence http://127.0.0.1:8085, portal https://127.0.0.1:8443, data " + Path.GetFullPath(dataFile));
 app.Run();
@@ -271,8 +271,8 @@ class Portal
         return Page("Личный кабинет", Header() +
             "<div id='requests'><h3>Полученные запросы о наличии задолженности</h3>" +
             "<p>Номер <input ng-model='vm.searchParameters.number' id='num'></p>" +
-            "<p>Статус <multiselect2 ng-model='vm.searchParameters.statuses'><div><ul id='st'>" +
-            "<li><input id='s2id_autogen1' autocomplete='off'></li></ul></div></multiselect2></p>" +
+            "<div>Статус <multiselect2 ng-model='vm.searchParameters.statuses'><div><ul id='st'>" +
+            "<li><input id='s2id_autogen1' autocomplete='off'></li></ul></div></multiselect2></div>" +
             "<p>Получен с <input ng-model='startAsString' id='start'></p>" +
             "<button class='btn-action-lg' onclick='search()'>Найти</button> " +
             "<select id='count' onchange='search()'><option>10</option><option>100</option></select> " +

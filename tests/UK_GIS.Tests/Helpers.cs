@@ -115,20 +115,34 @@ namespace UK_GIS.Tests
     // The exchange as btnStartGIS_Click starts it, behind the licence check: the form without its Load
     static class Exchange
     {
-        public static BusinessForm Run(string login, string xls, bool onlyPositive = false)
+        static readonly FieldInfo settField = typeof(BusinessForm).GetField("sett", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        public static BusinessForm Form(string login, string xls, bool onlyPositive = false)
         {
             SeleniumOperation.dict_links.Clear();
-            var form = new BusinessForm();
-            var sett = new Settings { login = login, passw = "Passw0rd", OGRN = Stand.Ogrn, XLSFileName = xls, OnlyPositive = onlyPositive };
-            typeof(BusinessForm).GetField("sett", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, sett);
             LogClass.sb_log = new System.Text.StringBuilder();
+            LogClass.NotFoundLst = new List<string>();
+            var form = new BusinessForm();
+            settField.SetValue(form, new Settings { login = login, passw = "Passw0rd", OGRN = Stand.Ogrn, XLSFileName = xls, OnlyPositive = onlyPositive });
+            return form;
+        }
+
+        public static Settings Sett(BusinessForm form) => (Settings)settField.GetValue(form);
+
+        public static void Call(BusinessForm form, string method, params object[] args)
+            => typeof(BusinessForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+
+        public static BusinessForm Run(string login, string xls, bool onlyPositive = false)
+        {
+            var form = Form(login, xls, onlyPositive);
             try
             {
-                typeof(BusinessForm).GetMethod("Bw_StartWork", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, null });
+                Call(form, "Bw_StartWork", null, null);
             }
             finally
             {
                 ((SeleniumOperation)typeof(BusinessForm).GetField("op", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form))?.Close();
+                File.WriteAllText(Path.Combine(LogClass.LogDir, "exchange.log"), LogClass.sb_log.ToString());
             }
             return form;
         }
