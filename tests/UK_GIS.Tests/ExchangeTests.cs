@@ -88,5 +88,41 @@ namespace UK_GIS.Tests
                 Assert.Contains(LogClass.NotFoundLst, l => l.Contains("2026-0102"));
             }
         }
+
+        [Fact]
+        public void Positive_only_mode_answers_just_the_found_requests_from_the_export()
+        {
+            using (var stand = new Stand(new[] { Stand.User("uk_user") }, new[] { Stand.Request("101", "12"), Stand.Request("102", "14") }))
+            {
+                BusinessForm form = Exchange.Run("uk_user", Spreadsheet(), onlyPositive: true);
+                Assert.Equal(BusinessForm.State.Finish, form.state);
+                Assert.Equal("sent", stand.Req("101")["state"]);
+                Assert.Equal(true, ((System.Collections.Generic.Dictionary<string, object>)stand.Req("101")["answer"])["debt"]);
+                Assert.Equal("new", stand.Req("102")["state"]);
+                Assert.Contains(LogClass.NotFoundLst, l => l.Contains("2026-0102"));
+            }
+        }
+
+        [Fact]
+        public void Extra_sending_threads_answer_every_request()
+        {
+            var requests = new[] { "11", "12", "13", "14", "15", "16" }.Select(f => Stand.Request("1" + f, f)).ToArray();
+            using (var stand = new Stand(new[] { Stand.User("uk_user") }, requests))
+            {
+                Program.thread = 2;
+                try
+                {
+                    Assert.Equal(BusinessForm.State.Finish, Exchange.Run("uk_user", Spreadsheet()).state);
+                }
+                finally
+                {
+                    Program.thread = 0;
+                }
+                Assert.All(requests, r => Assert.Equal("sent", stand.Req((string)r["id"])["state"]));
+                var threads = LogClass.sb_log.ToString().Split('\n').Where(l => l.Contains("] Запрос №"))
+                    .Select(l => l.Substring(l.IndexOf('[') + 1, 1)).Distinct();
+                Assert.True(threads.Count() > 1, string.Join(",", threads));
+            }
+        }
     }
 }

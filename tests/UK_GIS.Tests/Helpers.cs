@@ -123,6 +123,8 @@ namespace UK_GIS.Tests
             LogClass.sb_log = new System.Text.StringBuilder();
             LogClass.NotFoundLst = new List<string>();
             var form = new BusinessForm();
+            // the test drives the exchange itself: the form's timer would show its end message in later tests' dialogs
+            ((System.Windows.Forms.Timer)typeof(BusinessForm).GetField("timer1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Enabled = false;
             settField.SetValue(form, new Settings { login = login, passw = "Passw0rd", OGRN = Stand.Ogrn, XLSFileName = xls, OnlyPositive = onlyPositive });
             return form;
         }
