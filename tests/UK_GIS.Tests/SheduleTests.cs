@@ -26,16 +26,18 @@ namespace UK_GIS.Tests
         public void Set_makes_a_daily_auto_start_and_Delete_removes_it()
         {
             string tasks = Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("GIS_SERVER")), "..", "..", "..", "..", "schtasks.txt");
-            var form = new SheduleForm();
-            var dtp = (DateTimePicker)typeof(SheduleForm).GetField("dtpTime", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            dtp.Value = DateTime.Today.AddHours(6).AddMinutes(30);
+            using (var form = new SheduleForm())
+            {
+                var dtp = (DateTimePicker)typeof(SheduleForm).GetField("dtpTime", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                dtp.Value = DateTime.Today.AddHours(6).AddMinutes(30);
 
-            Press(form, "btnSet_Click");
-            string task = File.ReadAllLines(tasks).Single(l => l.StartsWith("UK_GIS|"));
-            Assert.Equal("UK_GIS|DAILY|06:30|\"" + Application.ExecutablePath + "\" auto", task);
+                Press(form, "btnSet_Click");
+                string task = File.ReadAllLines(tasks).Single(l => l.StartsWith("UK_GIS|"));
+                Assert.Equal("UK_GIS|DAILY|06:30|\"" + Application.ExecutablePath + "\" auto", task);
 
-            Press(form, "btnDel_Click");
-            Assert.DoesNotContain(File.ReadAllLines(tasks), l => l.StartsWith("UK_GIS|"));
+                Press(form, "btnDel_Click");
+                Assert.DoesNotContain(File.ReadAllLines(tasks), l => l.StartsWith("UK_GIS|"));
+            }
         }
     }
 }
