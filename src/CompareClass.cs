@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace UK_GIS
@@ -8,12 +9,23 @@ namespace UK_GIS
     public static class CompareClass
     {
         private static readonly object lockRead = new object();
+        private static string cachedFile;
+        private static DateTime cachedTime;
+        private static List<DolgInfoClass> cachedRows;
 
+        //Строки файла задолженности; файл читается заново, только если он другой или изменился
         static List<DolgInfoClass> Rows(string file)
         {
             lock (lockRead)
             {
-                return CheckXLS.ReadRows(file, null);
+                DateTime time = File.GetLastWriteTimeUtc(file);
+                if (file != cachedFile || time != cachedTime)
+                {
+                    cachedRows = CheckXLS.ReadRows(file, null);
+                    cachedFile = file;
+                    cachedTime = time;
+                }
+                return cachedRows;
             }
         }
 
@@ -31,15 +43,18 @@ namespace UK_GIS
             {
                 if (r.addrKV_tr != kv_tr)
                     continue;
+                //строки общие для всех потоков: сообщение пишется в копию
                 if (r.addrGUID_tr == guid_tr)
                 {
-                    r.search_msg = "Не совпадает период задолженности";
-                    return r;
+                    DolgInfoClass c = r.Clone();
+                    c.search_msg = "Не совпадает период задолженности";
+                    return c;
                 }
                 if (r.addr != "" && (addr ?? "").ToLower().Contains(r.addr.ToLower()))
                 {
-                    r.search_msg = "Совпадает адрес, но другой GUID дома";
-                    return r;
+                    DolgInfoClass c = r.Clone();
+                    c.search_msg = "Совпадает адрес, но другой GUID дома";
+                    return c;
                 }
             }
             return null;

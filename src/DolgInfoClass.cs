@@ -22,6 +22,11 @@ namespace UK_GIS
         public string fName3 = "";
         public string search_msg = "";    //чем отличается неточное совпадение
 
+        public DolgInfoClass Clone()
+        {
+            return (DolgInfoClass)MemberwiseClone();
+        }
+
         //Описание должника и периода одной строкой
         public string GetOpis()
         {
