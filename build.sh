@@ -17,5 +17,6 @@ for out in src/bin/Release/net48 tests/UK_GIS.Tests/bin/Release/net48; do
     [ -d "$out" ] || continue
     mkdir -p "$out/chrometesting"
     cp stubs/chrometesting/chrome.exe "$out/chrometesting/"
-    ln -sf /usr/bin/chromedriver "$out/chromedriver.exe"
+    rm -f "$out/chromedriver.exe"
+    cp stubs/chromedriver.exe "$out/"
 done

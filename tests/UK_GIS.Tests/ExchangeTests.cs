@@ -11,8 +11,8 @@ namespace UK_GIS.Tests
         static string Spreadsheet()
         {
             string xls = Xls.Write(Xls.Row(Stand.House1, Stand.Addr1, "кв. 12", new DateTime(2025, 1, 1), new DateTime(2026, 3, 31),
-                "Петров", "Пётр", "Петрович", "112-233-445 95", "долг за ЖКУ", "akt.txt"));
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(xls), "akt.txt"), "акт сверки");
+                "Петров", "Пётр", "Петрович", "112-233-445 95", "долг за ЖКУ", "расчёт.txt"));
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(xls), "расчёт.txt"), "акт сверки");
             return xls;
         }
 
@@ -38,7 +38,7 @@ namespace UK_GIS.Tests
 
                 var found = (System.Collections.Generic.Dictionary<string, object>)stand.Req("101")["answer"];
                 Assert.Equal("sent", stand.Req("101")["state"]);
-                Assert.Equal(new object[] { true, "Петров", "Пётр", "Петрович", "112-233-445 95", "долг за ЖКУ", "akt.txt" },
+                Assert.Equal(new object[] { true, "Петров", "Пётр", "Петрович", "112-233-445 95", "долг за ЖКУ", "расчёт.txt" },
                     new[] { found["debt"], found["lastName"], found["firstName"], found["middleName"], found["snils"], found["description"], ((object[])found["files"]).Single() });
                 Assert.Equal("sent", stand.Req("102")["state"]);
                 Assert.Equal(false, ((System.Collections.Generic.Dictionary<string, object>)stand.Req("102")["answer"])["debt"]);
