@@ -280,7 +280,7 @@ namespace UK_GIS
                     if (FindElementByClass("account-logout", 1) != null)
                     {
                         frm.logs.AppendToWorkLog("видим успешный логин");
-                        break;
+                        goto checkLogin;
                     }
                     else
                     {
@@ -404,13 +404,13 @@ namespace UK_GIS
                         }
 
                         IReadOnlyCollection<IWebElement> element6_0 = FindElementsByClass("code-input", 1);
-                        if (element6_0 != null)
+                        if (element6_0 != null && element6_0.Count > 0)
                         {
                             break;
                         }
 
                         IReadOnlyCollection<IWebElement> element6_1 = FindElementsByClass("anomaly__plain-text", 1);
-                        if (element6_1 != null)
+                        if (element6_1 != null && element6_1.Count > 0)
                         {
                             break;
                         }
@@ -679,8 +679,9 @@ namespace UK_GIS
                         }
                     }
 
-                    // Every path, including the early break for an existing session, ends with
+                    // Every path, including the early jump for an existing session, ends with
                     // CheckLogin. A failed check retries the whole login.
+                    checkLogin:
                     RetVal rv = CheckLogin(sett);//проверка что все ок (уже без логина/пароля)
                     if (rv.HasError)
                     {

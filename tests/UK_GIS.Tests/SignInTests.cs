@@ -28,7 +28,8 @@ namespace UK_GIS.Tests
             return th;
         }
 
-        static string SignIn(string login)
+        // signs in "times" times in one browser, while every sign-in succeeds
+        static string SignIn(string login, int times = 1)
         {
             BusinessForm form = Exchange.Form(login, null);
             var op = new SeleniumOperation(form);
@@ -36,12 +37,22 @@ namespace UK_GIS.Tests
             {
                 Settings sett = Exchange.Sett(form);
                 Assert.False(op.CreateWebDriver(sett).HasError);
-                return op.Login(sett);
+                string res = "";
+                for (int i = 0; i < times && res == ""; i++)
+                    res = op.Login(sett);
+                return res;
             }
             finally
             {
                 op.Close();
             }
+        }
+
+        [Fact]
+        public void Login_in_a_session_already_signed_in_ends_with_CheckLogin()
+        {
+            using (new Stand(new[] { Stand.User("uk_user") }, new object[0]))
+                Assert.Equal("", SignIn("uk_user", times: 2));
         }
 
         [Fact]
