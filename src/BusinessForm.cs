@@ -476,9 +476,9 @@ namespace UK_GIS
 
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += Bw_StartWork;
+            //кнопка снова доступна, когда обмен закончен
+            bw.RunWorkerCompleted += (s, a) => btnStartGIS.Enabled = true;
             bw.RunWorkerAsync();
-
-            btnStartGIS.Enabled = true;
         }
 
         void SaveSett()
