@@ -52,9 +52,15 @@ namespace UK_GIS
 
                 if (_webDriver != null)
                 {
-                    _webDriver.Close();
-                    _webDriver.Quit();
-                    _webDriver = null;
+                    try
+                    {
+                        _webDriver.Close();
+                    }
+                    finally
+                    {
+                        _webDriver.Quit();
+                        _webDriver = null;
+                    }
                 }
             }
             catch
@@ -128,7 +134,7 @@ namespace UK_GIS
                 _webDriver = new ChromeDriver(defaultService, chromeOptions, TimeSpan.FromSeconds(120));
                 object version = _webDriver.Capabilities.GetCapability("browserVersion");
                 string versionText = version.ToString();
-                frm.logs.AppendToWorkLog("support browserVersion:" + _webDriver.Title);
+                frm.logs.AppendToWorkLog("support browserVersion:" + versionText);
             }
             catch (Exception ex) {
                 // A missing browser binary is reported to the user with its own message.
@@ -1043,6 +1049,7 @@ namespace UK_GIS
 
 
                                 rv.SetError("Ошибка: файл не загружен ");
+                                return rv;
                             }
                         }
                     }
@@ -1884,8 +1891,8 @@ namespace UK_GIS
             bool fl_Auto2 = _busyInput5.Count > 0;
 
 
-            // No buttons and no sent label means the page did not load as expected.
-            if (!fl_find && !fl_send && !fl_old && !fl_Auto2)
+            // No buttons, no sent label and no auto-answer notice means the page did not load as expected.
+            if (!fl_find && !fl_send && !fl_old && !fl_Auto2 && !fl_Auto)
             {
                 txt = "кнопки не найдены";
                 return txt;
@@ -2122,7 +2129,7 @@ namespace UK_GIS
                                 if (errMessages.Count > 0)
                                 {
                                     txt = "ошибка отправки ПОЛОЖИТЕЛЬНОГО (задолженность найдена) ответа на стороне ГИС ЖКХ: " + errMessages[0].GetAttribute("innerHTML");
-                                    break;
+                                    return txt;
                                 }
 
                                 System.Threading.Thread.Sleep(500);
