@@ -625,7 +625,7 @@ namespace UK_GIS
                 //если Лимит работы установлен и превышен
                 //или также неотвеченных запросов не осталось
                 //тогда выходим из потока и переходим к отключению от работы
-                if (Program.limit != 0 && (SeleniumOperation.SendThREADCnt > Program.limit))
+                if (Program.limit != 0 && (SeleniumOperation.SendThreadCnt > Program.limit))
                 {
                     break;
                 }
@@ -798,7 +798,7 @@ namespace UK_GIS
                     lbNotFound.Text = "Ответ «Задолженности НЕТ»: " + LogClass.NotFoundLst.Count.ToString();
                     lbPartial.Text = "Не отвечено/Ошибки: " + LogClass.ManualLst.Count.ToString();
                     lbGISProgress.Text = "Прошло времени: " + timeSpan + "\r\nЗагружено/отвечено: " +
-                        op.SendCntTotal.ToString() +" / " + SeleniumOperation.SendThREADCnt.ToString();
+                        op.SendCntTotal.ToString() +" / " + SeleniumOperation.SendThreadCnt.ToString();
                     Application.DoEvents();
 
                     if(SeleniumOperation.dict_links.Count==0)

@@ -20,7 +20,7 @@ namespace UK_GIS
         public int page = -1;
         /// <summary>
         /// Shared by all threads and keyed by request href. The value is the request number while
-        /// the request waits and "-" while some thread has taken it. SendThREADCnt counts the "-"
+        /// the request waits and "-" while some thread has taken it. SendThreadCnt counts the "-"
         /// entries, and TryUpdate(href, num, "-") turns one back into a pending entry.
         /// </summary>
         public static ConcurrentDictionary<string, string> dict_links = new ConcurrentDictionary<string, string>();//href - num
@@ -1224,7 +1224,7 @@ namespace UK_GIS
         }
 
         //кол-во запросов, взятых в обработку
-        public static int SendThREADCnt
+        public static int SendThreadCnt
         {
             get
             {
