@@ -32,8 +32,8 @@ namespace UK_GIS
         private Dictionary<string, int> dict_povtor = new Dictionary<string, int>();
         public int SendCntTotal = 0; //кол-во новых запросов
 
-        private Dictionary<string, string> test_dic0 = new Dictionary<string, string>();
-        private Dictionary<string, string> test_dic1 = new Dictionary<string, string>();
+        private Dictionary<string, string> dict_num_href = new Dictionary<string, string>();
+        private Dictionary<string, string> dict_addr_num = new Dictionary<string, string>();
         
         public SeleniumOperation(BusinessForm f)
         {
@@ -1513,17 +1513,17 @@ namespace UK_GIS
                                         cntNew++;
                                         dict_links.TryAdd(href, num);
 
-                                        // test_dic0 is per instance and only feeds the debug log.
+                                        // dict_num_href is per instance and only feeds the debug log.
                                         // It records the first href seen for each number, so one
                                         // number arriving under two links gets logged.
-                                        if (!test_dic0.ContainsKey(num))
+                                        if (!dict_num_href.ContainsKey(num))
                                         {
-                                            test_dic0.Add(num, href);
+                                            dict_num_href.Add(num, href);
                                         }
-                                        else if (test_dic0[num] != href)
+                                        else if (dict_num_href[num] != href)
                                         {
                                             frm.logs.AppendToWorkLog("отладка! пришла одна и та же заявка с несколькими разными ссылками. Заявка:" + num +
-                                                ", была ссылка " + test_dic0[num] + ", а пришла ссылка: " + href);
+                                                ", была ссылка " + dict_num_href[num] + ", а пришла ссылка: " + href);
                                         }
                                     }
                                     else if (dict_links[href] == "-")
@@ -1715,16 +1715,16 @@ namespace UK_GIS
                                         // number stops processing. This keeps one flat from being
                                         // answered twice by two requests. The check is per thread
                                         // instance only.
-                                        if (!test_dic1.ContainsKey(dc_gis.addr))
+                                        if (!dict_addr_num.ContainsKey(dc_gis.addr))
                                         {
-                                            test_dic1.Add(dc_gis.addr, num);
+                                            dict_addr_num.Add(dc_gis.addr, num);
                                         }
-                                        else if (test_dic1[dc_gis.addr] != num)
+                                        else if (dict_addr_num[dc_gis.addr] != num)
                                         {
                                             frm.logs.AppendToWorkLog("ошибка! один адрес в разных заявках. Адрес:" + dc_gis.addr +
-                                            ", был в заявке " + test_dic1[dc_gis.addr] + ", а пришла заявка: " + num);
+                                            ", был в заявке " + dict_addr_num[dc_gis.addr] + ", а пришла заявка: " + num);
                                             txt = "ошибка! один адрес в разных заявках. Адрес:" + dc_gis.addr +
-                                            ", был в заявке " + test_dic1[dc_gis.addr] + ", а пришла заявка: " + num;
+                                            ", был в заявке " + dict_addr_num[dc_gis.addr] + ", а пришла заявка: " + num;
                                             return txt;
                                         }
 
