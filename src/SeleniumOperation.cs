@@ -1158,7 +1158,7 @@ namespace UK_GIS
         /// this returns on the first attempt. Callers must check Count. Null comes back only when
         /// the driver is null or every call threw.
         /// </summary>
-        private IReadOnlyCollection<IWebElement> FindElementsByClass(string id, int timeout = 1)
+        private IReadOnlyCollection<IWebElement> FindElementsByClass(string className, int timeout = 1)
         {
             IReadOnlyCollection<IWebElement> elements = null;
             for (int numTry = 0; numTry < timeout; numTry++)
@@ -1170,7 +1170,7 @@ namespace UK_GIS
 
                 try
                 {
-                    elements = _webDriver.FindElements(By.ClassName(id));
+                    elements = _webDriver.FindElements(By.ClassName(className));
                 }
                 catch
                 {
@@ -1192,7 +1192,7 @@ namespace UK_GIS
         /// <summary>
         /// Same retry rule as FindElementById, searching by a single class name.
         /// </summary>
-        private IWebElement FindElementByClass(string id, int timeout = 1)
+        private IWebElement FindElementByClass(string className, int timeout = 1)
         {
             IWebElement element = null;
             for (int numTry = 0; numTry < timeout; numTry++)
@@ -1204,7 +1204,7 @@ namespace UK_GIS
 
                 try
                 {
-                    element = _webDriver.FindElement(By.ClassName(id));
+                    element = _webDriver.FindElement(By.ClassName(className));
                 }
                 catch
                 {
