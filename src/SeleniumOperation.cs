@@ -158,7 +158,7 @@ namespace UK_GIS
             RetVal rv = new RetVal();
 
             //проверка, что логин был выполнен успешно
-            IWebElement element_logot = null;
+            IWebElement element_logout = null;
             string err_txt = "";
             for (int i = 0; i < 20; i++)
             {
@@ -189,8 +189,8 @@ namespace UK_GIS
                     }
 
                     //по этому классу понимаем что логин прошел успешно
-                    element_logot = FindElementByClass("account-logout", 1);
-                    if (element_logot != null)
+                    element_logout = FindElementByClass("account-logout", 1);
+                    if (element_logout != null)
                     {
                         break; //если успешно, то просто выходим
                     }
@@ -246,7 +246,7 @@ namespace UK_GIS
                 }
             }
 
-            if (element_logot != null)
+            if (element_logout != null)
             {
                 return rv; //все ок
             }
