@@ -194,7 +194,7 @@ namespace UK_GIS
 
         private string makeWebRequest(string strURL)
         {
-            string strRegionList = string.Empty;
+            string strResponse = string.Empty;
             using (MyWebClient client = new MyWebClient())
             {
                 client.Encoding = Encoding.UTF8;
@@ -212,7 +212,7 @@ namespace UK_GIS
                 {
                     try
                     {
-                        strRegionList = client.DownloadString(new Uri(strURL));
+                        strResponse = client.DownloadString(new Uri(strURL));
                     }
                     catch (WebException ex)
                     {
@@ -228,7 +228,7 @@ namespace UK_GIS
                     logs.AppendToWorkLog("Busy please try again");
                 }
             }
-            return strRegionList;
+            return strResponse;
         }
 
 
