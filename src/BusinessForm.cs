@@ -113,7 +113,7 @@ namespace UK_GIS
             string[] v2 = v.Split('.');
             v = v2[0] + "." + v2[1];
             lbVers.Text = "Версия: " + v;
-            if (v2[2].ToString() != "0") lbVers.Text += "." + v2[2].ToString();
+            if (v2[2] != "0") lbVers.Text += "." + v2[2];
 
             logs.AppendToWorkLog(lbVers.Text);
             if (!InstanceCheck())
@@ -393,7 +393,7 @@ namespace UK_GIS
                     si.RecPartial = LogClass.ManualLst.Count.ToString();
                     string sPost = fastJSON.JSON.ToJSON(si);
                     var strURL = serverName + "/handler.ashx?" + "act=setStatistics&" + sPost;
-                    var res = makeWebRequest(strURL);
+                    makeWebRequest(strURL);
                     logs.AppendToWorkLog("Статистика подсчитана");
                 }
             }

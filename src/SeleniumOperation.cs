@@ -133,8 +133,7 @@ namespace UK_GIS
             {
                 _webDriver = new ChromeDriver(defaultService, chromeOptions, TimeSpan.FromSeconds(120));
                 object version = _webDriver.Capabilities.GetCapability("browserVersion");
-                string versionText = version.ToString();
-                frm.logs.AppendToWorkLog("support browserVersion:" + versionText);
+                frm.logs.AppendToWorkLog("support browserVersion:" + version);
             }
             catch (Exception ex) {
                 // A missing browser binary is reported to the user with its own message.
@@ -765,9 +764,6 @@ namespace UK_GIS
                                 if (_busyInput2[0].GetAttribute("id").StartsWith("s2"))
                                 {
                                     lastAction = "Выполняем фильтрацию";
-                                    string s1 = _webDriver.FindElements(By.XPath("//multiselect2[@ng-model='vm.searchParameters.statuses']/div/ul"))[0].GetAttribute("innerHTML");
-
-
                                     System.Threading.Thread.Sleep(300);
                                     _busyInput2[0].SendKeys("Ответ не отправлен");
                                     System.Threading.Thread.Sleep(300);
@@ -779,8 +775,7 @@ namespace UK_GIS
                                     // The start date is one month back from now. The masked input
                                     // is filled by Home, then 2-digit day, 2-digit month and
                                     // 4-digit year, so a day of 5 is typed as "05".
-                                    DateTime dt2 = DateTime.Now;
-                                    DateTime dt1 = dt2.AddMonths(-1);
+                                    DateTime dt1 = DateTime.Now.AddMonths(-1);
 
                                     ReadOnlyCollection<IWebElement> _busyInput3 = _webDriver.FindElements(By.XPath("//input[@ng-model='startAsString']"));
                                     if (_busyInput3.Count > 0)
